@@ -552,7 +552,7 @@ namespace LorlaRex
         }
 
         /// <summary>
-        /// Command 2 carries no payload, so only the message is sent. The call does nothing when
+        /// Command 1 carries no payload, so only the message is sent. The call does nothing when
         /// the studio window is not found.
         /// </summary>
         internal void SaveAllProjectsInSOLTATRO()
@@ -563,7 +563,7 @@ namespace LorlaRex
             {
                 //Register IPC
                 uint WM_PHMICOMMAND = RegisterWindowMessage("SOLTATROProjectsConnectorIPCMessage");
-                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(2), new IntPtr(0));
+                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(1), new IntPtr(0));
             }
         }
 

@@ -62,7 +62,7 @@ namespace LorlaRex {
       return diff;
     }
 
-    public void ApplyPatch(List<KeyValuePair<string, string>> diff, string format) {
+    public void ApplyPatch(List<KeyValuePair<string, string>> diff) {
       var driverDiff = diff.FindAll(x => System.Text.RegularExpressions.Regex.IsMatch(x.Key, @"Driver\[Name='.*'\]"));
       MergeUtils.ApplyPatch(Drivers, driverDiff, "Driver[Name='{0}']");
       var structureDiff = diff.FindAll(x => System.Text.RegularExpressions.Regex.IsMatch(x.Key, @"Structure\[Name='.*'\]"));
