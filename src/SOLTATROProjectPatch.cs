@@ -377,6 +377,8 @@ namespace LorlaRex
                         // for the settings that follow.
                         currNav = beginCurrNav.SelectSingleNode("Member[last()]");
                     }
+                    else
+                        currNav = nextCurrNav;
                     diff = diff.Skip(1).ToList();
                 }
             }
@@ -444,6 +446,8 @@ namespace LorlaRex
                         currNav.AppendChild(string.Format(SOLTATROConstants.EmptyXMLItems[itemType + (itemSubtype != null ? "#" + itemSubtype : "")], itemName));
                         currNav = currNav.SelectSingleNode(itemStringRegex);
                     }
+                    else
+                        currNav = nextCurrNav;
                     diff = diff.Skip(1).ToList();
                 }
             }
@@ -497,7 +501,7 @@ namespace LorlaRex
                 if (attributeIndex == -1)
                 {
                     // non è specificato un attributo...
-                    currNav.AppendChild("<" + name + "/>");
+                    currNav.AppendChildElement(string.Empty, name, string.Empty, value);
                 }
                 else
                 {

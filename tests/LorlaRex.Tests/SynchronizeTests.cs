@@ -36,6 +36,40 @@ namespace LorlaRex.Tests
         }
 
         [Fact]
+        public void WhatTheStudioSavedReachesTheModelAndItsFilesStayClean()
+        {
+            var connector = LorlaRex.Instance.MakeProjectConnector(WriteProject());
+            Edit(RealTimeDBFile, db =>
+            {
+                Append(db, "/RealTimeDB/VariableList", "<Variable><Name Type=\"7\">Ext</Name><EnableTrace>0</EnableTrace></Variable>");
+                Append(db, "//Structure[Name='Motor']/MemberList", "<Member><Name Type=\"6\">Current</Name></Member>");
+            });
+            Edit(DriverFile("KEB"), doc =>
+                Append(doc, "/DriverSettings/StationList", "<Station><Name>S9</Name><KEBStationSettings ID=\"9\"/></Station>"));
+
+            connector.Synchronize();
+
+            Assert.Equal("Float", connector.Variables.Single(v => v.Name == "Ext").Type);
+            Assert.Contains(connector.Drivers[0].Stations, s => s.Name == "S9");
+            Assert.Equal(new[] { "Speed", "Torque", "Current" }, connector.Structures[0].Fields.Select(f => f.Name));
+            var saved = Load(RealTimeDBFile);
+            Assert.All(ChildNames(saved, "/RealTimeDB/VariableList"), n => Assert.Equal("Variable", n));
+            Assert.All(ChildNames(saved, "//Structure[Name='Motor']/MemberList"), n => Assert.Equal("Member", n));
+            Assert.All(ChildNames(Load(DriverFile("KEB")), "/DriverSettings/StationList"), n => Assert.Equal("Station", n));
+        }
+
+        [Fact]
+        public void ANewElementSettingIsWrittenWithItsValue()
+        {
+            var connector = LorlaRex.Instance.MakeProjectConnector(WriteProject());
+            connector.Drivers[0].Stations[0].Settings["KeepPortOpened"] = "false";
+
+            connector.Synchronize();
+
+            Assert.Equal("false", Load(DriverFile("KEB")).SelectSingleNode("//Station[Name='S1']/KeepPortOpened").InnerText);
+        }
+
+        [Fact]
         public void TheStudioWinsWhereBothChangedTheSameThing()
         {
             var connector = LorlaRex.Instance.MakeProjectConnector(WriteProject());
