@@ -221,7 +221,9 @@ namespace LorlaRex
             Regex regex = new Regex(string.Format(
                 format.Replace("[", "\\[").Replace("]", "\\]"), "(\\d+)"));
 
-            var baseDiff = diff.GroupBy(x => regex.Match(x.Key).Value);
+            // Groups are taken in ascending index order, as the keys may come sorted as strings.
+            var baseDiff = diff.GroupBy(x => regex.Match(x.Key).Value)
+                .OrderBy(x => int.Parse(regex.Match(x.Key).Groups[1].Value));
 
             foreach (var elgr in baseDiff)
             {
@@ -243,8 +245,8 @@ namespace LorlaRex
                     {
                         bool inserted = false;
                         T task;
-                        // A new item is appended, not inserted at i, so added indexes must arrive
-                        // in ascending order right after the existing ones.
+                        // A new item is appended, not inserted at i; added indexes follow the
+                        // existing ones, and the groups come in ascending order.
                         if (i >= itemList.Count)
                         {
                             task = new T();

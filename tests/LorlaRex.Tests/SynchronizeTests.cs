@@ -36,6 +36,32 @@ namespace LorlaRex.Tests
         }
 
         [Fact]
+        public void AStructureKeepsAllItsMembersInOrderPastTheTenth()
+        {
+            var path = WriteProject();
+            var connector = LorlaRex.Instance.MakeProjectConnector(path);
+            var big = new SOLTATROStructurePrototype("Big");
+            for (int i = 1; i <= 12; i++)
+            {
+                big.Fields.Add(new SOLTATROStructureField("F" + i, i % 2 == 1 ? "Float" : "Word"));
+            }
+            connector.Structures.Add(big);
+            connector.Synchronize();
+            for (int i = 13; i <= 15; i++)
+            {
+                big.Fields.Add(new SOLTATROStructureField("F" + i, "Byte"));
+            }
+
+            connector.Synchronize();
+
+            var names = Enumerable.Range(1, 15).Select(i => "F" + i).ToArray();
+            Assert.Equal(names, connector.Structures.Single(s => s.Name == "Big").Fields.Select(f => f.Name));
+            Assert.Equal(names, Load(RealTimeDBFile).SelectNodes("//Structure[Name='Big']/MemberList/Member/Name")
+                .Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
+            Assert.Equal(names, LorlaRex.Instance.MakeProjectConnector(path).Structures.Single(s => s.Name == "Big").Fields.Select(f => f.Name));
+        }
+
+        [Fact]
         public void WhatTheStudioSavedReachesTheModelAndItsFilesStayClean()
         {
             var connector = LorlaRex.Instance.MakeProjectConnector(WriteProject());
