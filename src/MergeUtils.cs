@@ -139,10 +139,9 @@ namespace LorlaRex
             List<KeyValuePair<string, string>> diff,
             string format) where T : IPHMIObject, new()
         {
-            // Only square brackets in format are escaped, and names must consist of word
-            // characters or whitespace to match.
+            // Only square brackets in format are escaped, and a name runs up to the next quote.
             Regex regex = new Regex(string.Format(
-                format.Replace("[", "\\[").Replace("]", "\\]"), "([\\w\\s]+)"));
+                format.Replace("[", "\\[").Replace("]", "\\]"), "([^']+)"));
 
             // GroupBy keeps first-seen order, and the header entry must lead its group, as Diff
             // emits it.

@@ -43,8 +43,8 @@ namespace LorlaRex
         {
             this.name = name;
             this.fileName = fileName;
-            LoadFromFile();
             this.Stations.CollectionChanged += this.Stations_CollectionChanged;
+            LoadFromFile();
         }
 
         public SOLTATRODriver()
@@ -62,13 +62,12 @@ namespace LorlaRex
             this.fileName = other.fileName;
 
             this.Settings.CopyFrom(other.Settings);
+            this.Stations.CollectionChanged += this.Stations_CollectionChanged;
 
             foreach (var station in other.Stations)
             {
                 this.Stations.Add(station.Clone() as SOLTATROStation);
             }
-
-            this.Stations.CollectionChanged += this.Stations_CollectionChanged;
         }
 
         public IPHMIObject Clone()

@@ -48,6 +48,16 @@ namespace LorlaRex
         }
 
         /// <summary>
+        /// Clear raises Reset with no old items, so handlers are detached here first.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            foreach (T item in this)
+                ItemRemoved(item);
+            base.ClearItems();
+        }
+
+        /// <summary>
         /// A Replace with the same item as old and new is an edit, not add plus remove. Handlers
         /// stay attached once, with no duplicate and no loss.
         /// </summary>

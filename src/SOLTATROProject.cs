@@ -104,6 +104,7 @@ namespace LorlaRex {
           try {
             doc.Load(newFilePath);
           } catch {
+            File.Delete(newFilePath);
             var newXmlFilePath = realTimeDBFilename + ".tmp";
             OXCryptDecryptFile(realTimeDBFilename);
             doc.Load(newXmlFilePath);

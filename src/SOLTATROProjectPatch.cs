@@ -65,7 +65,7 @@ namespace LorlaRex
                 {
                     var currentFileName = originalFileInfo.FullName;
                     // The decompressed copy sits beside the original without its extension, e.g.
-                    // "db.dat" becomes "db", and it is deleted once loaded.
+                    // "db.dat" becomes "db", and it is deleted afterwards.
                     var newFileName = currentFileName.Remove(currentFileName.Length - originalFileInfo.Extension.Length);
                     using (var decompressedStream = File.Create(newFileName))
                     {
@@ -94,6 +94,7 @@ namespace LorlaRex
                     }
                     catch
                     {
+                        File.Delete(newFileName);
                         // is OXcrypted
                         string auxFilename = rtName + ".tmp";
                         SOLTATROProject.OXCryptDecryptFile(rtName);
@@ -128,7 +129,7 @@ namespace LorlaRex
             // including station keys, lands in the same family.
             List<KeyValuePair<string, string>> driversDiff = diff.FindAll(x => Regex.IsMatch(x.Key, @"Driver\[Name='.*'\]"));
 
-            Regex driverRegex = new Regex(@"Driver\[Name='([\w\s]+)'\]");
+            Regex driverRegex = new Regex(@"Driver\[Name='([^']+)'\]");
             var driverFamilies = driversDiff.GroupBy(x => driverRegex.Match(x.Key).Value);
 
             foreach (var df in driverFamilies)
@@ -137,7 +138,7 @@ namespace LorlaRex
 
         private void ApplySingleDriverPatch(List<KeyValuePair<string, string>> diff)
         {
-            Regex driverRegex = new Regex(@"Driver\[Name='([\w\s]+)'\]");
+            Regex driverRegex = new Regex(@"Driver\[Name='([^']+)'\]");
 
             var driverName = driverRegex.Match(diff[0].Key).Groups[1].Value;
             var driverStringRegex = string.Format("Driver[Name='{0}']", driverName);
@@ -183,7 +184,7 @@ namespace LorlaRex
 
         private bool IsDriverRemoved(List<KeyValuePair<string, string>> diff)
         {
-            Regex driverRegex = new Regex(@"Driver\[Name='([\w\s]+)'\]");
+            Regex driverRegex = new Regex(@"Driver\[Name='([^']+)'\]");
 
             var driverName = driverRegex.Match(diff[0].Key).Groups[1].Value;
             var driverStringRegex = string.Format("Driver[Name='{0}']", driverName);
@@ -204,7 +205,7 @@ namespace LorlaRex
 
         private bool IsDriverAdded(List<KeyValuePair<string, string>> diff)
         {
-            Regex driverRegex = new Regex(@"Driver\[Name='([\w\s]+)'\]");
+            Regex driverRegex = new Regex(@"Driver\[Name='([^']+)'\]");
 
             var driverName = driverRegex.Match(diff[0].Key).Groups[1].Value;
             var driverStringRegex = string.Format("Driver[Name='{0}']", driverName);
@@ -254,7 +255,7 @@ namespace LorlaRex
         {
             List<KeyValuePair<string, string>> structuresDiff = diff.FindAll(x => Regex.IsMatch(x.Key, @"Structure\[Name='.*'\]"));
 
-            Regex structureRegex = new Regex(@"Structure\[Name='([\w\s]+)'\]");
+            Regex structureRegex = new Regex(@"Structure\[Name='([^']+)'\]");
             var strucFamilies = structuresDiff.GroupBy(x => structureRegex.Match(x.Key).Value);
 
             foreach (var sf in strucFamilies)
@@ -263,7 +264,7 @@ namespace LorlaRex
 
         private void ApplySingleStructurePatch(List<KeyValuePair<string, string>> diff)
         {
-            Regex structureRegex = new Regex(@"Structure\[Name='([\w\s]+)'\]");
+            Regex structureRegex = new Regex(@"Structure\[Name='([^']+)'\]");
 
             var structureName = structureRegex.Match(diff[0].Key).Groups[1].Value;
             var structureStringRegex = string.Format("Structure[Name='{0}']", structureName);
@@ -292,7 +293,7 @@ namespace LorlaRex
 
         private bool IsStructureRemoved(List<KeyValuePair<string, string>> diff)
         {
-            Regex structureRegex = new Regex(@"Structure\[Name='([\w\s]+)'\]");
+            Regex structureRegex = new Regex(@"Structure\[Name='([^']+)'\]");
 
             var structureName = structureRegex.Match(diff[0].Key).Groups[1].Value;
             var structureStringRegex = string.Format("Structure[Name='{0}']", structureName);
@@ -311,7 +312,7 @@ namespace LorlaRex
 
         private bool IsStructureAdded(List<KeyValuePair<string, string>> diff)
         {
-            Regex structureRegex = new Regex(@"Structure\[Name='([\w\s]+)'\]");
+            Regex structureRegex = new Regex(@"Structure\[Name='([^']+)'\]");
 
             var structureName = structureRegex.Match(diff[0].Key).Groups[1].Value;
             var structureStringRegex = string.Format("Structure[Name='{0}']", structureName);
@@ -408,7 +409,7 @@ namespace LorlaRex
         {
             List<KeyValuePair<string, string>> itemsDiff = diff.FindAll(x => Regex.IsMatch(x.Key, string.Format(@"{0}\[Name='.*'\]", itemType)));
 
-            Regex itemRegex = new Regex(string.Format(@"{0}\[Name='([\w\s]+)'\]", itemType));
+            Regex itemRegex = new Regex(string.Format(@"{0}\[Name='([^']+)'\]", itemType));
             var itemsFamilies = itemsDiff.GroupBy(x => itemRegex.Match(x.Key).Value);
 
             // currNav is restored before every family because each item patch moves it.
@@ -422,7 +423,7 @@ namespace LorlaRex
 
         private void ApplySingleItemPatch(List<KeyValuePair<string, string>> diff, string itemType, string itemSubtype = null)
         {
-            Regex itemRegex = new Regex(string.Format(@"{0}\[Name='([\w\s]+)'\]", itemType));
+            Regex itemRegex = new Regex(string.Format(@"{0}\[Name='([^']+)'\]", itemType));
 
             var itemName = itemRegex.Match(diff[0].Key).Groups[1].Value;
             var itemStringRegex = string.Format("{0}[Name='{1}']", itemType, itemName);

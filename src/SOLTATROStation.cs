@@ -30,7 +30,7 @@ namespace LorlaRex
             this.Name = name;
             // The "Generic" template gets the name as {0}, and only the children of its root
             // "Station" element become settings.
-            string xmlStation = string.Format(string.Format(SOLTATROConstants.DefaultXMLStations["Generic"], name));
+            string xmlStation = string.Format(SOLTATROConstants.DefaultXMLStations["Generic"], name);
             XmlDocument doc = new XmlDocument();
             doc.Load(new StringReader(xmlStation));
             LoadSettings(doc.CreateNavigator().SelectSingleNode("Station"));
@@ -96,12 +96,12 @@ namespace LorlaRex
             }
             set 
             {
-                // Assigning the same driver again does nothing, and setting null leaves the
-                // current settings as they are.
+                // Assigning the same driver again does nothing, and setting null or a driver
+                // with no station template leaves the current settings as they are.
                 if (driver != value)
                 {
                     driver = value;
-                    if (driver != null)
+                    if (driver != null && SOLTATROConstants.DefaultXMLStations.ContainsKey(driver.Name))
                     {
                         //dig out default settings for the specified driver
                         LoadSpecifiedSettings();
@@ -120,7 +120,7 @@ namespace LorlaRex
         private void LoadSpecifiedSettings()
         {
             // Name is read here, before Settings.Clear empties it.
-            string xmlStation = string.Format(string.Format(SOLTATROConstants.DefaultXMLStations[driver.Name], Name));
+            string xmlStation = string.Format(SOLTATROConstants.DefaultXMLStations[driver.Name], Name);
             XmlDocument doc = new XmlDocument();
             doc.Load(new StringReader(xmlStation));
             

@@ -20,7 +20,9 @@ namespace LorlaRex.Tests
             var driver = connector.Drivers.Single();
             Assert.Equal("KEB", driver.Name);
             Assert.Equal("2000", driver.Settings["GeneralSettings/@TimeOut"]);
-            Assert.Equal("1", driver.Stations.Single(s => s.Name == "S1").Settings["KEBStationSettings/@ID"]);
+            var station = driver.Stations.Single(s => s.Name == "S1");
+            Assert.Equal("1", station.Settings["KEBStationSettings/@ID"]);
+            Assert.Equal("9600", station.Settings["PortSettings/@BaudRate"]);
             var motor = connector.Structures.Single();
             Assert.Equal("Motor", motor.Name);
             Assert.Equal(new[] { "Speed Word", "Torque Float" }, motor.Fields.Select(f => f.Name + " " + f.Type));

@@ -20,6 +20,7 @@ namespace LorlaRex.Tests
             connector.Structures[0].Fields.Add(new SOLTATROStructureField("Current", "DWord"));
             connector.Variables.Single(v => v.Name == "Counter").Type = "Double";
             connector.Variables.Remove(connector.Variables.Single(v => v.Name == "Samples"));
+            connector.Variables.Add(new SOLTATROVariable("Tank-Level", "Word", string.Empty));
 
             connector.Synchronize();
 
@@ -33,6 +34,8 @@ namespace LorlaRex.Tests
                 db.SelectNodes("//Structure[Name='Motor']/MemberList/Member/Name").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
             Assert.Equal("8", db.SelectSingleNode("//Variable[Name='Counter']/Name/@Type").Value);
             Assert.Null(db.SelectSingleNode("//Variable[Name='Samples']"));
+            Assert.Equal("4", db.SelectSingleNode("//Variable[Name='Tank-Level']/Name/@Type").Value);
+            Assert.Contains(connector.Variables, v => v.Name == "Tank-Level");
         }
 
         [Fact]
@@ -64,7 +67,11 @@ namespace LorlaRex.Tests
         [Fact]
         public void WhatTheStudioSavedReachesTheModelAndItsFilesStayClean()
         {
-            var connector = LorlaRex.Instance.MakeProjectConnector(WriteProject());
+            var path = WriteProject();
+            // A driver with no station template of its own.
+            Edit(RealTimeDBFile, db => Append(db, "/RealTimeDB/DriverList", "<Driver><Name FileName=\"Modbus.dll\">Modbus</Name></Driver>"));
+            File.WriteAllText(DriverFile("Modbus"), "<DriverSettings><StationList><Station><Name>M1</Name></Station></StationList></DriverSettings>");
+            var connector = LorlaRex.Instance.MakeProjectConnector(path);
             Edit(RealTimeDBFile, db =>
             {
                 Append(db, "/RealTimeDB/VariableList", "<Variable><Name Type=\"7\">Ext</Name><EnableTrace>0</EnableTrace></Variable>");
@@ -72,11 +79,13 @@ namespace LorlaRex.Tests
             });
             Edit(DriverFile("KEB"), doc =>
                 Append(doc, "/DriverSettings/StationList", "<Station><Name>S9</Name><KEBStationSettings ID=\"9\"/></Station>"));
+            Edit(DriverFile("Modbus"), doc => Append(doc, "/DriverSettings/StationList", "<Station><Name>M2</Name></Station>"));
 
             connector.Synchronize();
 
             Assert.Equal("Float", connector.Variables.Single(v => v.Name == "Ext").Type);
             Assert.Contains(connector.Drivers[0].Stations, s => s.Name == "S9");
+            Assert.Equal(new[] { "M1", "M2" }, connector.Drivers[1].Stations.Select(s => s.Name));
             Assert.Equal(new[] { "Speed", "Torque", "Current" }, connector.Structures[0].Fields.Select(f => f.Name));
             var saved = Load(RealTimeDBFile);
             Assert.All(ChildNames(saved, "/RealTimeDB/VariableList"), n => Assert.Equal("Variable", n));
