@@ -224,7 +224,7 @@ namespace LorlaRex
                                 // SendMessage does not return until the studio's window procedure
                                 // has handled the message, so the reply is already in the mapping
                                 // when the read below starts.
-                                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(4), new IntPtr(0));
+                                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr((int)LorlaRexICPMessage.CREATE_NEW_PROJECT), new IntPtr(0));
 
                                 //Read MemoryMappedFile "Local\NewProjectInfoPHMIMMF"
                                 using (MemoryMappedViewStream readStream = mmf.CreateViewStream())
@@ -328,7 +328,7 @@ namespace LorlaRex
                             using (StreamWriter writer = new StreamWriter(stream))
                             {
                                 doc.Save(writer);
-                                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(6), new IntPtr(0));
+                                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr((int)LorlaRexICPMessage.OPEN_PROJECT), new IntPtr(0));
                             }
                         }
                     }
@@ -408,7 +408,7 @@ namespace LorlaRex
                             using (StreamWriter writer = new StreamWriter(stream))
                             {
                                 doc.Save(writer);
-                                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(7), new IntPtr(0));
+                                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr((int)LorlaRexICPMessage.START_IMPORT), new IntPtr(0));
                             }
                         }
                     }
@@ -498,7 +498,7 @@ namespace LorlaRex
                 }
 
                 //Ask for the projects info
-                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(3), new IntPtr(0));
+                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr((int)LorlaRexICPMessage.REFRESH_PROJECT_INFO), new IntPtr(0));
 
                 //Read MemoryMappedFile "Local\ProjectsInfoPHMIMMF"    
                 ReadMemoryMappedFile();
@@ -563,7 +563,7 @@ namespace LorlaRex
             {
                 //Register IPC
                 uint WM_PHMICOMMAND = RegisterWindowMessage("SOLTATROProjectsConnectorIPCMessage");
-                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(1), new IntPtr(0));
+                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr((int)LorlaRexICPMessage.SAVE_ALL_PROJECTS), new IntPtr(0));
             }
         }
 
@@ -579,7 +579,7 @@ namespace LorlaRex
             {
                 //Register IPC
                 uint WM_PHMICOMMAND = RegisterWindowMessage("SOLTATROProjectsConnectorIPCMessage");
-                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr(5), new IntPtr(0));
+                SendMessage(hWnd, WM_PHMICOMMAND, new IntPtr((int)LorlaRexICPMessage.CLOSE_PROJECT), new IntPtr(0));
             }
         }
 
