@@ -171,22 +171,22 @@ namespace LorlaRex
                     else if (elgr.ElementAt(0).Value == string.Empty)
                     {
                         bool inserted = false;
-                        T task;
+                        T item;
                         try
                         {
-                            task = itemList.First(x => x.Name == name);
+                            item = itemList.First(x => x.Name == name);
                         }
                         catch
                         {
                             // Not found: a new item is appended and patched with inserted set to
                             // true.
-                            task = new T();
-                            task.Name = name;
-                            itemList.Add(task);
+                            item = new T();
+                            item.Name = name;
+                            itemList.Add(item);
                             inserted = true;
                         }
 
-                        task.ApplyPatch(
+                        item.ApplyPatch(
                             elgr.Skip(1).ToList(),
                             string.Format(format, name) + "/",
                             inserted);
@@ -243,21 +243,21 @@ namespace LorlaRex
                     else if (elgr.ElementAt(0).Value == string.Empty)
                     {
                         bool inserted = false;
-                        T task;
+                        T item;
                         // A new item is appended, not inserted at i; added indexes follow the
                         // existing ones, and the groups come in ascending order.
                         if (i >= itemList.Count)
                         {
-                            task = new T();
-                            itemList.Add(task);
+                            item = new T();
+                            itemList.Add(item);
                             inserted = true;
                         }
                         else
                         {
-                            task = itemList[i];
+                            item = itemList[i];
                         }
 
-                        task.ApplyPatch(
+                        item.ApplyPatch(
                             elgr.Skip(1).ToList(),
                             string.Format(format, i) + "/",
                             inserted);

@@ -30,29 +30,29 @@ namespace LorlaRex
                 otherItems.OrderBy(x => x.Name).ToList() :
                  new List<SOLTATROParameter>();
 
-            SOLTATROParameter baseSoltatro = null;
+            SOLTATROParameter baseParameter = null;
             int i = 0;
 
-            foreach (var otherSoltatro in otherList)
+            foreach (var otherParameter in otherList)
             {
-                // The condition sets baseSoltatro, so whenever i < Count below it holds baseList[i].
-                while (i < baseList.Count && (baseSoltatro = baseList[i]).Name.CompareTo(otherSoltatro.Name) < 0)
+                // The condition sets baseParameter, so whenever i < Count below it holds baseList[i].
+                while (i < baseList.Count && (baseParameter = baseList[i]).Name.CompareTo(otherParameter.Name) < 0)
                 {
-                    diff.Add(new KeyValuePair<string, string>(baseSoltatro.Name, null));
+                    diff.Add(new KeyValuePair<string, string>(baseParameter.Name, null));
                     i++;
                 }
 
-                if (i < baseList.Count && otherSoltatro.Name.CompareTo(baseSoltatro.Name) == 0)
+                if (i < baseList.Count && otherParameter.Name.CompareTo(baseParameter.Name) == 0)
                 {
-                    if (baseSoltatro.Value != otherSoltatro.Value)
+                    if (baseParameter.Value != otherParameter.Value)
                     {
-                        diff.Add(new KeyValuePair<string, string>(baseSoltatro.Name, otherSoltatro.Value));
+                        diff.Add(new KeyValuePair<string, string>(baseParameter.Name, otherParameter.Value));
                     }
                     i++;
                 }
                 else
                 {
-                    diff.Add(new KeyValuePair<string, string>(otherSoltatro.Name, otherSoltatro.Value));
+                    diff.Add(new KeyValuePair<string, string>(otherParameter.Name, otherParameter.Value));
                 }
             }
 

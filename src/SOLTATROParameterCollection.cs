@@ -74,8 +74,8 @@ namespace LorlaRex
             T item = (T)sender;
 
             // IndexOf gives the first equal item's position.
-            var eReset = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, item, item, this.IndexOf(item));
-            this.OnCollectionChanged(eReset);
+            var eReplace = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, item, item, this.IndexOf(item));
+            this.OnCollectionChanged(eReplace);
         }
     }
 

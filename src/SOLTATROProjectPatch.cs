@@ -45,17 +45,17 @@ namespace LorlaRex
                 return;
 
             //carica il documento xml di realtimeDB e crea il navigatore xpath
-            XmlDocument xmlRTName = new XmlDocument();
+            XmlDocument xmlRTDoc = new XmlDocument();
             // No resolver, so external DTDs or entities referenced by the file are not fetched
             // while loading.
-            xmlRTName.XmlResolver = null;
+            xmlRTDoc.XmlResolver = null;
             string rtName = SOLTATROProjectPath.GetProjectRealTimeDBFilename(project.ProjectPath);
 
             // first try get uncompressed version
             try
             {
                 // Any failure of the plain XML load falls back to gzip, then to decryption.
-                xmlRTName.Load(rtName);
+                xmlRTDoc.Load(rtName);
             }
             catch
             {
@@ -82,7 +82,7 @@ namespace LorlaRex
                                 // The decrypted content is read from rtName + ".tmp", which is
                                 // deleted afterwards.
                                 SOLTATROProject.OXCryptDecryptFile(rtName);
-                                xmlRTName.Load(auxFilename);
+                                xmlRTDoc.Load(auxFilename);
                                 // try delete temp file
                                 File.Delete(auxFilename);
                             }
@@ -90,7 +90,7 @@ namespace LorlaRex
                     }
                     try
                     {
-                        xmlRTName.Load(newFileName);
+                        xmlRTDoc.Load(newFileName);
                     }
                     catch
                     {
@@ -98,7 +98,7 @@ namespace LorlaRex
                         // is OXcrypted
                         string auxFilename = rtName + ".tmp";
                         SOLTATROProject.OXCryptDecryptFile(rtName);
-                        xmlRTName.Load(auxFilename);
+                        xmlRTDoc.Load(auxFilename);
                         // try delete temp file
                         File.Delete(auxFilename);
                     }
@@ -108,7 +108,7 @@ namespace LorlaRex
             }
             // nav must point at this document before the three steps, which resolve every path
             // against it or against currNav taken from it.
-            nav = xmlRTName.CreateNavigator();
+            nav = xmlRTDoc.CreateNavigator();
 
 
             // prima cose l'applicazione della patch ai driver, poi agli oggetti strutturati
@@ -118,7 +118,7 @@ namespace LorlaRex
             ApplyVariablesPatch();
 
             // salva il file
-            xmlRTName.Save(rtName);
+            xmlRTDoc.Save(rtName);
         }
         #endregion
 
