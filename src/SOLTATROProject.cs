@@ -54,11 +54,10 @@ namespace LorlaRex {
     }
 
     public List<KeyValuePair<string, string>> Diff(SOLTATROProject other) {
-      var o = other as SOLTATROProject;
-      if (o == null) throw new SOLTATROException("Incomparable objects");
-      var diff = SOLTATRODiff.Diff(Drivers, o.Drivers, "Driver[Name='{0}']");
-      diff.AddRange(SOLTATRODiff.Diff(Structures, o.Structures, "Structure[Name='{0}']"));
-      diff.AddRange(SOLTATRODiff.Diff(Variables, o.Variables, "Variable[Name='{0}']"));
+      if (other == null) throw new SOLTATROException("Incomparable objects");
+      var diff = SOLTATRODiff.Diff(Drivers, other.Drivers, "Driver[Name='{0}']");
+      diff.AddRange(SOLTATRODiff.Diff(Structures, other.Structures, "Structure[Name='{0}']"));
+      diff.AddRange(SOLTATRODiff.Diff(Variables, other.Variables, "Variable[Name='{0}']"));
       return diff;
     }
 
@@ -124,7 +123,7 @@ namespace LorlaRex {
       var it = nav.Select("/RealTimeDB/DriverList/Driver");
 
       while (it.MoveNext()) {
-        var driverNameNode = (XPathNavigator)it.Current.SelectSingleNode("Name");
+        var driverNameNode = it.Current.SelectSingleNode("Name");
         var driverName = driverNameNode.GetAttribute("FileName", "");
 
         int extPos = driverName.IndexOf(".dll");

@@ -335,9 +335,9 @@ namespace LorlaRex
 
         private void ApplyMembersPatch(List<KeyValuePair<string, string>> diff)
         {
-            List<KeyValuePair<string, string>> membersDiff = diff.FindAll(x => Regex.IsMatch(x.Key, string.Format(@"Member\[\d+\]")));
+            List<KeyValuePair<string, string>> membersDiff = diff.FindAll(x => Regex.IsMatch(x.Key, @"Member\[\d+\]"));
 
-            Regex memberRegex = new Regex(string.Format(@"Member\[\d+\]"));
+            Regex memberRegex = new Regex(@"Member\[\d+\]");
             var membersFamilies = membersDiff.GroupBy(x => memberRegex.Match(x.Key).Value);
 
 
@@ -353,7 +353,7 @@ namespace LorlaRex
 
         private void ApplySingleMemberPatch(List<KeyValuePair<string, string>> diff)
         {
-            Regex memberRegex = new Regex(string.Format(@"Member\[(\d+)\]"));
+            Regex memberRegex = new Regex(@"Member\[(\d+)\]");
             var memberIndex = int.Parse(memberRegex.Match(diff[0].Key).Groups[1].Value);
             var memberStringRegex = string.Format("Member[{0}]", memberIndex);
 
