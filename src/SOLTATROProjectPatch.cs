@@ -141,7 +141,7 @@ namespace LorlaRex
             Regex driverRegex = new Regex(@"Driver\[Name='([^']+)'\]");
 
             var driverName = driverRegex.Match(diff[0].Key).Groups[1].Value;
-            var driverStringRegex = string.Format("Driver[Name='{0}']", driverName);
+            var driverXPath = string.Format("Driver[Name='{0}']", driverName);
 
             // A removed driver is only taken out of the DriverList. Its .drvsettings file is not
             // touched.
@@ -172,7 +172,7 @@ namespace LorlaRex
                 // Keys outside any Station are driver settings, relative to /DriverSettings. The
                 // rest are applied to StationList with the "Station#<driver>" template.
                 var driverSettingsDiff = diff.FindAll(x => !Regex.IsMatch(x.Key, @"Station\[Name='.*'\]"));
-                ApplySettingsPatch(driverSettingsDiff, driverStringRegex);
+                ApplySettingsPatch(driverSettingsDiff, driverXPath);
 
                 currNav = driverDoc.CreateNavigator().SelectSingleNode("/DriverSettings/StationList");
                 // Except returns distinct pairs, so duplicate entries are applied once.
@@ -187,12 +187,12 @@ namespace LorlaRex
             Regex driverRegex = new Regex(@"Driver\[Name='([^']+)'\]");
 
             var driverName = driverRegex.Match(diff[0].Key).Groups[1].Value;
-            var driverStringRegex = string.Format("Driver[Name='{0}']", driverName);
+            var driverXPath = string.Format("Driver[Name='{0}']", driverName);
 
             // Removed means the first key ends at the driver itself with a null value. Added uses
             // the same test with an empty string.
             return diff.Count > 0
-                && diff[0].Key.EndsWith(driverStringRegex)
+                && diff[0].Key.EndsWith(driverXPath)
                 && diff[0].Value == null;
         }
 
@@ -208,10 +208,10 @@ namespace LorlaRex
             Regex driverRegex = new Regex(@"Driver\[Name='([^']+)'\]");
 
             var driverName = driverRegex.Match(diff[0].Key).Groups[1].Value;
-            var driverStringRegex = string.Format("Driver[Name='{0}']", driverName);
+            var driverXPath = string.Format("Driver[Name='{0}']", driverName);
 
             return diff.Count > 0
-                && diff[0].Key.EndsWith(driverStringRegex)
+                && diff[0].Key.EndsWith(driverXPath)
                 && diff[0].Value == string.Empty;
         }
 
@@ -267,7 +267,7 @@ namespace LorlaRex
             Regex structureRegex = new Regex(@"Structure\[Name='([^']+)'\]");
 
             var structureName = structureRegex.Match(diff[0].Key).Groups[1].Value;
-            var structureStringRegex = string.Format("Structure[Name='{0}']", structureName);
+            var structureXPath = string.Format("Structure[Name='{0}']", structureName);
 
             if (IsStructureRemoved(diff))
             {
@@ -285,7 +285,7 @@ namespace LorlaRex
             // Keys not under a Member[n] are structure settings. Member keys are handled relative
             // to MemberList.
             var structureSettingsDiff = diff.FindAll(x => !Regex.IsMatch(x.Key, @"Member\[\d+\]"));
-            ApplySettingsPatch(structureSettingsDiff, structureStringRegex);
+            ApplySettingsPatch(structureSettingsDiff, structureXPath);
 
             currNav = nav.SelectSingleNode(string.Format("/RealTimeDB/StructureList/Structure[Name='{0}']/MemberList", structureName));
             ApplyMembersPatch(diff.Except(structureSettingsDiff).ToList());
@@ -296,10 +296,10 @@ namespace LorlaRex
             Regex structureRegex = new Regex(@"Structure\[Name='([^']+)'\]");
 
             var structureName = structureRegex.Match(diff[0].Key).Groups[1].Value;
-            var structureStringRegex = string.Format("Structure[Name='{0}']", structureName);
+            var structureXPath = string.Format("Structure[Name='{0}']", structureName);
 
             return diff.Count > 0
-                && diff[0].Key.EndsWith(structureStringRegex)
+                && diff[0].Key.EndsWith(structureXPath)
                 && diff[0].Value == null;
         }
 
@@ -315,10 +315,10 @@ namespace LorlaRex
             Regex structureRegex = new Regex(@"Structure\[Name='([^']+)'\]");
 
             var structureName = structureRegex.Match(diff[0].Key).Groups[1].Value;
-            var structureStringRegex = string.Format("Structure[Name='{0}']", structureName);
+            var structureXPath = string.Format("Structure[Name='{0}']", structureName);
 
             return diff.Count > 0
-                && diff[0].Key.EndsWith(structureStringRegex)
+                && diff[0].Key.EndsWith(structureXPath)
                 && diff[0].Value == string.Empty;
         }
 
@@ -355,13 +355,13 @@ namespace LorlaRex
         {
             Regex memberRegex = new Regex(@"Member\[(\d+)\]");
             var memberIndex = int.Parse(memberRegex.Match(diff[0].Key).Groups[1].Value);
-            var memberStringRegex = string.Format("Member[{0}]", memberIndex);
+            var memberXPath = string.Format("Member[{0}]", memberIndex);
 
             var beginCurrNav = currNav;
             // The index in a diff key is one less than the XPath position: a key with Member[2]
             // addresses XPath Member[3], the node selected here.
             var nextCurrNav = currNav.SelectSingleNode(string.Format("Member[{0}]", memberIndex + 1));
-            if (diff[0].Key.EndsWith(memberStringRegex))
+            if (diff[0].Key.EndsWith(memberXPath))
             {
                 if (diff[0].Value == null)
                 {
@@ -388,7 +388,7 @@ namespace LorlaRex
                 currNav = nextCurrNav;
             }
             // Settings are resolved after "Member[n]/" against the member selected above.
-            ApplySettingsPatch(diff, memberStringRegex);
+            ApplySettingsPatch(diff, memberXPath);
 
         }
 
@@ -426,11 +426,11 @@ namespace LorlaRex
             Regex itemRegex = new Regex(string.Format(@"{0}\[Name='([^']+)'\]", itemType));
 
             var itemName = itemRegex.Match(diff[0].Key).Groups[1].Value;
-            var itemStringRegex = string.Format("{0}[Name='{1}']", itemType, itemName);
+            var itemXPath = string.Format("{0}[Name='{1}']", itemType, itemName);
 
             // Items are looked up relative to currNav, i.e. the list node.
-            var nextCurrNav = currNav.SelectSingleNode(itemStringRegex);
-            if (diff[0].Key.EndsWith(itemStringRegex))
+            var nextCurrNav = currNav.SelectSingleNode(itemXPath);
+            if (diff[0].Key.EndsWith(itemXPath))
             {
                 if (diff[0].Value == null)
                 {
@@ -445,7 +445,7 @@ namespace LorlaRex
                         // The template key is "Variable", or "Station#<driver>" when a subtype is
                         // given; {0} receives the item name.
                         currNav.AppendChild(string.Format(SOLTATROConstants.EmptyXMLItems[itemType + (itemSubtype != null ? "#" + itemSubtype : "")], itemName));
-                        currNav = currNav.SelectSingleNode(itemStringRegex);
+                        currNav = currNav.SelectSingleNode(itemXPath);
                     }
                     else
                         currNav = nextCurrNav;
@@ -456,7 +456,7 @@ namespace LorlaRex
             {
                 currNav = nextCurrNav;
             }
-            ApplySettingsPatch(diff, itemStringRegex);
+            ApplySettingsPatch(diff, itemXPath);
         }
 
         private void ApplySettingsPatch(List<KeyValuePair<string, string>> diff, string itemXPath)
